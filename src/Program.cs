@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -89,8 +90,16 @@ namespace SolvaVel
                 catch { }
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new MainForm());
+                Application.Run(CreateMainForm());
             }
+        }
+
+        // Kept out of Main: Mono loads MainForm's field types when it compiles the method that
+        // constructs it, which must come after the resolver above is registered.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Form CreateMainForm()
+        {
+            return new MainForm();
         }
     }
 }
