@@ -12,9 +12,7 @@ namespace SolvaVel.Tests
 {
     public class UpdaterTests : IDisposable
     {
-        private static readonly string DataDir = OverrideScope.DataDir;
-        private static readonly string Override = OverrideScope.Override;
-        private static readonly string LogFile = Path.Combine(DataDir, "update.log");
+        private static readonly string LogFile = Path.Combine(OverrideScope.DataDir, "update.log");
         private readonly OverrideScope scope = new OverrideScope();
         private readonly int logStart = File.Exists(LogFile) ? File.ReadAllBytes(LogFile).Length : 0;
 
@@ -58,7 +56,7 @@ namespace SolvaVel.Tests
                 { "/downloads/version.json", Utf8("{\"version\":\"99.0.0\"}") },
             }))
             {
-                File.WriteAllLines(Override, new[] { server.Root + "api/app-version", server.Root + "downloads/version.json" });
+                File.WriteAllLines(OverrideScope.Override, new[] { server.Root + "api/app-version", server.Root + "downloads/version.json" });
                 WebView2 view;
                 using (MainFormTests.Open(out view))
                     Support.Until(() => NewLog().Contains("已是最新版本 v" + AppMeta.Version + "（清单 " + server.Root + "api/app-version）"));
@@ -76,7 +74,7 @@ namespace SolvaVel.Tests
             }))
             {
                 string refused = "http://127.0.0.1:" + Support.FreePort() + "/v.json";
-                File.WriteAllLines(Override, new[] { refused, server.Root + "a.json", server.Root + "b.json" });
+                File.WriteAllLines(OverrideScope.Override, new[] { refused, server.Root + "a.json", server.Root + "b.json" });
                 Call("SafeCheck", new object[] { null });
                 Assert.Contains("清单获取失败 " + refused, NewLog());
                 Assert.Contains("已是最新版本 v" + AppMeta.Version + "（清单 " + server.Root + "b.json）", NewLog());
@@ -87,13 +85,13 @@ namespace SolvaVel.Tests
         [Fact]
         public void OverrideKeepsHttpLinesElseTheBuiltInSources()
         {
-            File.WriteAllLines(Override, new[] { "", "  https://a.test/version.json  ", "ftp://b.test/version.json", "HTTP://c.test/api/app-version" });
+            File.WriteAllLines(OverrideScope.Override, new[] { "", "  https://a.test/version.json  ", "ftp://b.test/version.json", "HTTP://c.test/api/app-version" });
             Assert.Equal(new[] { "https://a.test/version.json", "HTTP://c.test/api/app-version" }, (string[])Call("ManifestUrls"));
 
-            File.Delete(Override);
+            File.Delete(OverrideScope.Override);
             string[] builtIn = (string[])Call("ManifestUrls");
             Assert.NotEmpty(builtIn);
-            File.WriteAllLines(Override, new[] { " ", "ftp://b.test/version.json" });
+            File.WriteAllLines(OverrideScope.Override, new[] { " ", "ftp://b.test/version.json" });
             Assert.Equal(builtIn, (string[])Call("ManifestUrls"));
         }
 
@@ -133,7 +131,7 @@ namespace SolvaVel.Tests
             Assert.Contains("下载完成", NewLog());
             Assert.Contains(logged, NewLog());
             Assert.DoesNotContain("启动静默安装", NewLog());
-            Assert.False(File.Exists(Path.Combine(DataDir, "update", "ixvelix-setup-update.exe")));
+            Assert.False(File.Exists(Path.Combine(OverrideScope.DataDir, "update", "ixvelix-setup-update.exe")));
         }
     }
 }
