@@ -114,13 +114,14 @@ namespace SolvaVel
         }
 
         /// <summary>
-        /// Successful loads pass through untouched. On failure the current document is overwritten
-        /// with the offline page. The catch keeps this async void handler from raising errors on
-        /// the UI thread.
+        /// Successful loads pass through untouched, and so do a server's own error page and a load
+        /// cancelled by a newer navigation. On any other failure the current document is
+        /// overwritten with the offline page. The catch keeps this async void handler from raising
+        /// errors on the UI thread.
         /// </summary>
         private async void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
-            if (e.IsSuccess) return;
+            if (e.IsSuccess || e.HttpStatusCode >= 400 || e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             try
             {
                 string html = BuildOfflinePage(e.WebErrorStatus);

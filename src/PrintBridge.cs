@@ -125,9 +125,10 @@ namespace SolvaVel
         {
             try
             {
-                // Single quotes are doubled to stay inside the WQL string literal. Only the first
-                // matching row is read, and no match or an error gives "".
-                string q = "SELECT PortName FROM Win32_Printer WHERE Name = '" + printerName.Replace("'", "''") + "'";
+                // Backslashes (as in a network printer's name) are escaped and single quotes doubled
+                // to stay inside the WQL string literal. Only the first matching row is read, and no
+                // match or an error gives "".
+                string q = "SELECT PortName FROM Win32_Printer WHERE Name = '" + printerName.Replace("\\", "\\\\").Replace("'", "''") + "'";
                 using (ManagementObjectSearcher s = new ManagementObjectSearcher(q))
                 {
                     foreach (ManagementObject mo in s.Get())

@@ -25,21 +25,19 @@ namespace SolvaVel
                 Directory.CreateDirectory(nativeDir);
 
                 string loaderDest = Path.Combine(nativeDir, "WebView2Loader.dll");
-                // The loader is extracted only once. A file already present is reused as is.
-                if (!File.Exists(loaderDest))
+                // IntPtr.Size is 8 only in a 64-bit process. The loader's bitness must match
+                // the process or it will not load.
+                string res = IntPtr.Size == 8
+                    ? "MkNative.WebView2Loader.x64.dll"
+                    : "MkNative.WebView2Loader.x86.dll";
+                using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
                 {
-                    // IntPtr.Size is 8 only in a 64-bit process. The loader's bitness must match
-                    // the process or it will not load.
-                    string res = IntPtr.Size == 8
-                        ? "MkNative.WebView2Loader.x64.dll"
-                        : "MkNative.WebView2Loader.x86.dll";
-                    using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(res))
+                    // A file already present is reused while its length matches the embedded
+                    // loader; one cut short or left from another release is written anew.
+                    if (s != null && (!File.Exists(loaderDest) || new FileInfo(loaderDest).Length != s.Length))
                     {
-                        if (s != null)
-                        {
-                            using (FileStream fs = new FileStream(loaderDest, FileMode.Create, FileAccess.Write))
-                                s.CopyTo(fs);
-                        }
+                        using (FileStream fs = new FileStream(loaderDest, FileMode.Create, FileAccess.Write))
+                            s.CopyTo(fs);
                     }
                 }
 
@@ -59,6 +57,10 @@ namespace SolvaVel
                 string want = new AssemblyName(args.Name).Name;
                 // Returning null for any other name leaves normal resolution in charge.
                 if (want != "Microsoft.Web.WebView2.Core" && want != "Microsoft.Web.WebView2.WinForms") return null;
+                // A copy already served is handed out again, so that every assembly that references
+                // it sees the same types.
+                foreach (Assembly loaded in AppDomain.CurrentDomain.GetAssemblies())
+                    if (loaded.GetName().Name == want) return loaded;
                 try
                 {
                     using (Stream s = Assembly.GetExecutingAssembly()

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -83,8 +85,26 @@ namespace SolvaVel.Tests
             using (MainForm form = Open(out view))
             {
                 Support.Until(() => view.Text.StartsWith("document.open();"));
+                int completed = 0;
+                view.CoreWebView2.NavigationCompleted += delegate { completed++; };
                 view.CoreWebView2.Navigate(server.Root);
                 Support.Until(() => view.Text == "portal page");
+
+                // The server's own error page (an empty 404) stays.
+                view.CoreWebView2.Navigate(server.Root + "missing");
+                Support.Until(() => completed == 2);
+                Assert.Equal("", view.Text);
+
+                // A load that a newer navigation cancels leaves the newer page.
+                TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
+                view.CoreWebView2.Navigate("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/");
+                view.CoreWebView2.Navigate(server.Root);
+                Support.Until(() => completed == 3 && view.Text == "portal page");
+                silent.Stop();
+                Support.Until(() => completed == 4);
+                Assert.Equal("portal page", view.Text);
+
                 view.CoreWebView2.Navigate("http://127.0.0.1:" + Support.FreePort() + "/");
                 Support.Until(() => view.Text.StartsWith("document.open();"));
                 Assert.Contains("无法连接到盟客多多服务器", view.Text);

@@ -115,7 +115,7 @@ namespace System.Management
         {
             Match m = Query.Match(query);
             if (!m.Success) throw new ArgumentException("Invalid query: " + query);
-            string value = m.Groups[4].Value.Replace("''", "'");
+            string value = m.Groups[4].Value.Replace("''", "'").Replace(@"\\", @"\");
             Regex like = null;
             if (m.Groups[3].Value.Equals("LIKE", StringComparison.OrdinalIgnoreCase))
                 like = new Regex("^" + Regex.Escape(value).Replace("%", ".*").Replace("_", ".") + "$",

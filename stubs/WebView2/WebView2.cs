@@ -39,7 +39,8 @@ namespace Microsoft.Web.WebView2.Core
         ConnectionReset,
         Disconnected,
         CannotConnect,
-        HostNameNotResolved
+        HostNameNotResolved,
+        OperationCanceled
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
@@ -50,19 +51,22 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus status)
+        internal CoreWebView2NavigationCompletedEventArgs(bool isSuccess, CoreWebView2WebErrorStatus status, int httpStatusCode)
         {
             IsSuccess = isSuccess;
             WebErrorStatus = status;
+            HttpStatusCode = httpStatusCode;
         }
         public bool IsSuccess { get; private set; }
         public CoreWebView2WebErrorStatus WebErrorStatus { get; private set; }
+        public int HttpStatusCode { get; private set; }
     }
 
     public class CoreWebView2
     {
         private readonly WinForms.WebView2 view;
         private readonly Dictionary<string, object> hostObjects = new Dictionary<string, object>();
+        private int navigations;
 
         internal CoreWebView2(WinForms.WebView2 view)
         {
@@ -98,20 +102,22 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
+            int navigation = ++navigations;
             var starting = NavigationStarting;
             if (starting != null) starting(this, new CoreWebView2NavigationStartingEventArgs(uri));
             Task.Run(() =>
             {
                 string text = null;
+                int code = 0;
                 var status = CoreWebView2WebErrorStatus.Unknown;
                 try
                 {
-                    text = Load(WebRequest.Create(uri).GetResponse());
+                    text = Load(WebRequest.Create(uri).GetResponse(), out code);
                 }
                 catch (WebException ex)
                 {
-                    // An HTTP error status still delivers a document.
-                    if (ex.Response != null) text = Load(ex.Response);
+                    // An HTTP error status still delivers a document, but the navigation fails.
+                    if (ex.Response != null) text = Load(ex.Response, out code);
                     else status = Map(ex.Status);
                 }
                 catch
@@ -119,15 +125,24 @@ namespace Microsoft.Web.WebView2.Core
                 }
                 view.BeginInvoke((MethodInvoker)delegate
                 {
+                    // A navigation started since then cancels this one, and its document is not shown.
+                    if (navigation != navigations)
+                    {
+                        text = null;
+                        code = 0;
+                        status = CoreWebView2WebErrorStatus.OperationCanceled;
+                    }
                     if (text != null) view.ShowText(text);
                     var completed = NavigationCompleted;
-                    if (completed != null) completed(this, new CoreWebView2NavigationCompletedEventArgs(text != null, status));
+                    if (completed != null) completed(this, new CoreWebView2NavigationCompletedEventArgs(text != null && code < 400, status, code));
                 });
             });
         }
 
-        private static string Load(WebResponse response)
+        private static string Load(WebResponse response, out int code)
         {
+            HttpWebResponse http = response as HttpWebResponse;
+            code = http == null ? 0 : (int)http.StatusCode;
             using (response)
             using (var reader = new StreamReader(response.GetResponseStream()))
                 return reader.ReadToEnd();
