@@ -195,13 +195,13 @@ namespace SolvaVel
             try
             {
                 // 固定 WebView2 用户数据目录，避免 exe 同目录权限问题
-                string ua2 = Path.Combine(
+                string userDataFolder = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "obnevex", "WebView2Data");
-                try { Directory.CreateDirectory(ua2); } catch { }
+                try { Directory.CreateDirectory(userDataFolder); } catch { }
                 // A null browser folder means the installed runtime is used. The user data folder
                 // can only be fixed here, before the control initialises.
-                var env = await CoreWebView2Environment.CreateAsync(null, ua2, null);
+                var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder, null);
                 await webView.EnsureCoreWebView2Async(env);
 
                 var s = webView.CoreWebView2.Settings;

@@ -86,9 +86,9 @@ namespace SolvaVel
                     return "FAIL:系统缺少「Generic / Text Only」驱动，请手动添加打印机后再试";
 
                 // 4) 创建打印机队列
-                string printerName2 = "前台小票机-" + newName;
-                return CreatePrinterQueue(printerName2, "Generic / Text Only", newPort)
-                    ? "OK:" + printerName2
+                string queueName = "前台小票机-" + newName;
+                return CreatePrinterQueue(queueName, "Generic / Text Only", newPort)
+                    ? "OK:" + queueName
                     : "FAIL:创建打印机队列失败，请右键以管理员身份运行本程序后重试";
             }
             catch (Exception ex)
@@ -105,17 +105,17 @@ namespace SolvaVel
         {
             try
             {
-                string t = GetPrinterPort(printerName);
-                if (string.IsNullOrEmpty(t)) return false;
+                string port = GetPrinterPort(printerName);
+                if (string.IsNullOrEmpty(port)) return false;
                 string[] bad = { "PORTPROMPT:", "FILE:", "SHRFAX:", "NUL:" };
                 foreach (string b in bad)
-                    if (t.StartsWith(b, StringComparison.OrdinalIgnoreCase)) return true;
+                    if (port.StartsWith(b, StringComparison.OrdinalIgnoreCase)) return true;
                 // Any port containing PDF, XPS, FAX or Virtual is hidden, whatever device sits
                 // behind it.
-                if (t.IndexOf("PDF", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-                if (t.IndexOf("XPS", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-                if (t.IndexOf("FAX", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-                if (t.IndexOf("Virtual", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                if (port.IndexOf("PDF", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                if (port.IndexOf("XPS", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                if (port.IndexOf("FAX", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                if (port.IndexOf("Virtual", StringComparison.OrdinalIgnoreCase) >= 0) return true;
                 return false;
             }
             catch { return false; }

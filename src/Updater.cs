@@ -81,9 +81,9 @@ namespace SolvaVel
             try
             {
                 string[] urls = ManifestUrls();
-                for (int ui = 0; ui < urls.Length; ui++)
+                for (int i = 0; i < urls.Length; i++)
                 {
-                    string url = urls[ui];
+                    string url = urls[i];
                     Manifest m = TryFetch(url);
                     // Only a failed fetch or a missing "version" moves on to the next source.
                     if (m == null || String.IsNullOrEmpty(m.Version)) continue; // 清单源不通，顺延下一个
