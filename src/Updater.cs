@@ -118,14 +118,13 @@ namespace SolvaVel
                 using (var sr = new StreamReader(resp.GetResponseStream()))
                 {
                     string json = sr.ReadToEnd();
-                    var m = new Manifest
+                    return new Manifest
                     {
                         Version = JsonField(json, "version"),
                         File = JsonField(json, "file"),
                         Sha256 = JsonField(json, "sha256"),
                         Notes = JsonField(json, "notes"),
                     };
-                    return m;
                 }
             }
             catch (Exception ex) { Log("清单获取失败 " + url + ": " + ex.Message); return null; }
@@ -230,8 +229,7 @@ namespace SolvaVel
             {
                 Directory.CreateDirectory(UpdateDir());
                 // The name is fixed, and FileMode.Create overwrites any earlier copy.
-                string file = "ixvelix-setup-update.exe";
-                tmpPath = Path.Combine(UpdateDir(), file);
+                tmpPath = Path.Combine(UpdateDir(), "ixvelix-setup-update.exe");
 
                 var req = (HttpWebRequest)WebRequest.Create(dl);
                 // 10 s to get a response, then up to 120 s for each stalled read.
